@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Browser;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using Telerik.Web.UI.Upload.SilverlightHelper;
 
 namespace Telerik.Web.UI.Upload.SilverlightHelper
