@@ -147,16 +147,16 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
             if (!string.IsNullOrEmpty(file.Name))
             {
                 // GetExtension returns the extension with its leading dot, such as ".gif", so
-                // these cases compare against text without the dot.
+                // these cases compare against text with the dot.
                 string ext = System.IO.Path.GetExtension(file.Name);
                 switch (ext)
                 {
-                    case "gif":
+                    case ".gif":
                         if (IsContentImageGif(file))
                             contentType = "image/gif";
                         break;
 
-                    case "jpg":
+                    case ".jpg":
                         if (IsContentImageJpg(file))
                             contentType = "image/jpeg";
                         break;
@@ -295,7 +295,8 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
             int bytesRead = 0;
             byte[] someBytes = LoadSomeFileData(file, 512, out bytesRead);
 
-            return false;
+            string signature = Encoding.ASCII.GetString(someBytes, 0, Math.Min(bytesRead, 6));
+            return signature == "GIF87a" || signature == "GIF89a";
         }
 
         private static bool IsContentImageJpg(System.IO.FileInfo file)
@@ -303,15 +304,28 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
             int bytesRead = 0;
             byte[] someBytes = LoadSomeFileData(file, 512, out bytesRead);
 
-            return false;
+            return bytesRead >= 3 && someBytes[0] == 0xFF && someBytes[1] == 0xD8 && someBytes[2] == 0xFF;
         }
 
+        /// <summary>
+        /// Text when at least one byte was read and none is a control byte other than tab, line
+        /// feed, form feed and carriage return.
+        /// </summary>
         private static bool IsContentTextPlain(System.IO.FileInfo file)
         {
             int bytesRead = 0;
             byte[] someBytes = LoadSomeFileData(file, 512, out bytesRead);
 
-            return false;
+            for (int i = 0; i < bytesRead; i++)
+            {
+                byte b = someBytes[i];
+                if ((b < 0x20 || b == 0x7F) && b != '\t' && b != '\n' && b != '\f' && b != '\r')
+                {
+                    return false;
+                }
+            }
+
+            return bytesRead > 0;
         }
 
         /// <summary>

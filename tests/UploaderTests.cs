@@ -147,6 +147,35 @@ namespace SilverlightHelper.Tests
                 body);
         }
 
+        [Fact]
+        public void ContentTypeFollowsNameAndFirstBytes()
+        {
+            string[,] cases =
+            {
+                { "a.gif", "GIF89a\u0001\0", "image/gif" },
+                { "b.gif", "GIF87a", "image/gif" },
+                { "c.jpg", "\u00ff\u00d8\u00ff\u00e0\0", "image/jpeg" },
+                { "d.gif", "GIF8", "application/octet-stream" },
+                { "e.jpg", "\u00ff\u00d8", "application/octet-stream" },
+                { "f.txt", "one\r\n\ttwo\f", "text/plain" },
+                { "g.bin", "text\u001b[0m", "application/octet-stream" },
+                { "h.txt", "", "application/octet-stream" },
+            };
+            string[] paths = new string[cases.GetLength(0)];
+            for (int i = 0; i < paths.Length; i++)
+            {
+                paths[i] = this.NewFile(cases[i, 0], cases[i, 1]);
+            }
+
+            this.Pick(paths);
+            string body = this.Send(200, "received");
+
+            for (int i = 0; i < paths.Length; i++)
+            {
+                Assert.Contains(this.Part(i, cases[i, 0], cases[i, 2], cases[i, 1]), body);
+            }
+        }
+
         /// <summary>
         /// For the named file only: writes the text, when there is any, and sets IsProcessed.
         /// </summary>
