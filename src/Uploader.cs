@@ -185,7 +185,24 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
         /// </summary>
         private void OnResponse(IAsyncResult asyncResult)
         {
-            HttpWebResponse response = (HttpWebResponse)this.webrequest.EndGetResponse(asyncResult);
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)this.webrequest.EndGetResponse(asyncResult);
+            }
+            catch (WebException x)
+            {
+                // An error status such as 413 or 500 comes as an exception that carries the reply.
+                response = (HttpWebResponse)x.Response;
+                if (response == null)
+                {
+                    // No reply at all, such as a refused connection: the error is the final response.
+                    this.finalResponse = "Web Interface Error: " + x.Message;
+                    this.webrequest = null;
+                    UIThread.Run(() => this.OnUploadComplete(new UploadCompleteEventArgs()));
+                    return;
+                }
+            }
 
             // On a non-OK status the reply body is not read; FinalResponse holds the status text
             // plus a hint.
@@ -204,15 +221,15 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
                 }
             }
 
-            // FinalResponse is set before this is queued, so handlers of UploadComplete can read
-            // it.
-            UIThread.Run(() => this.OnUploadComplete(new UploadCompleteEventArgs()));
-
             response.Close();
 
             // Cleared after the reply is handled; a new request can be started with SendRequest
             // afterwards.
             this.webrequest = null;
+
+            // FinalResponse is set before this is queued, so handlers of UploadComplete can read
+            // it, and the request is cleared before, so they can start the next one.
+            UIThread.Run(() => this.OnUploadComplete(new UploadCompleteEventArgs()));
         }
 
         private void OnStreamContentType(FileStartedEventArgs e)
@@ -268,12 +285,24 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
             // file part.
             this.OnUploadStarted(new UploadStartedEventArgs(this.SelectedFiles, this.streamOut));
 
-            for (int i = 0; i < this.SelectedFiles.Count; i++)
+            try
             {
-                // Example: uploadID "up1", row 2 and the third file give the field name
-                // "up1_row2_file2".
-                string fileInputId = string.Format("{0}_row{1}_file{2}", context.UploadID, context.RowIndex, i);
-                this.StreamFile(fileInputId, this.SelectedFiles[i]);
+                for (int i = 0; i < this.SelectedFiles.Count; i++)
+                {
+                    // Example: uploadID "up1", row 2 and the third file give the field name
+                    // "up1_row2_file2".
+                    string fileInputId = string.Format("{0}_row{1}_file{2}", context.UploadID, context.RowIndex, i);
+                    this.StreamFile(fileInputId, this.SelectedFiles[i]);
+                }
+            }
+            catch (Exception x)
+            {
+                // A file that can no longer be read, such as one deleted since it was picked, ends
+                // the upload: nothing is sent and the error is the final response.
+                this.streamOut.Close();
+                this.finalResponse = x.Message;
+                UIThread.Run(() => this.OnUploadComplete(new UploadCompleteEventArgs()));
+                return;
             }
 
             // The final boundary must follow the last part, or the server cannot tell where the

@@ -125,6 +125,16 @@ namespace SilverlightHelper.Tests
             // A success status other than OK: the status text and the hint, not the reply.
             this.Send(202, "ignored");
             Assert.Equal("Accepted" + Hint, this.uploader.FinalResponse);
+
+            // An error status: the same, and UploadComplete is still raised.
+            this.Send(500, "ignored");
+            Assert.Equal("Internal Server Error" + Hint, this.uploader.FinalResponse);
+
+            // No reply at all: the error is in FinalResponse, and UploadComplete is still raised.
+            this.completions = 0;
+            this.uploader.SendRequest("up1", 2, this.FreeUrl());
+            Assert.True(this.host.RunUIQueue(() => this.completions > 0, TimeSpan.FromSeconds(30)));
+            Assert.StartsWith("Web Interface Error: ", this.uploader.FinalResponse);
         }
 
         [Fact]
@@ -228,16 +238,26 @@ namespace SilverlightHelper.Tests
         }
 
         /// <summary>
+        /// A URL on 127.0.0.1 whose port nothing listens on.
+        /// </summary>
+        private string FreeUrl()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            return url;
+        }
+
+        /// <summary>
         /// Sends the picked files as "up1", row 2, to a listener that answers with the status and
         /// reply, runs the UI queue until UploadComplete has run, and returns the body received,
         /// one character a byte.
         /// </summary>
         private string Send(int status, string reply)
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            string url = this.FreeUrl();
+            this.completions = 0;
 
             using (HttpListener listener = new HttpListener())
             {
