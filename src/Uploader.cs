@@ -291,8 +291,8 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
                 {
                     // Example: uploadID "up1", row 2 and the third file give the field name
                     // "up1_row2_file2".
-                    string fileInputId = string.Format("{0}_row{1}_file{2}", context.UploadID, context.RowIndex, i);
-                    this.StreamFile(fileInputId, this.SelectedFiles[i]);
+                    string fileInputID = string.Format("{0}_row{1}_file{2}", context.UploadID, context.RowIndex, i);
+                    this.StreamFile(fileInputID, this.SelectedFiles[i]);
                 }
             }
             catch (Exception x)
@@ -515,11 +515,11 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
             this.WriteContentSeparator();
         }
 
-        private void WriteContentDisposition(string fileName, RadUploadSelectedFile file)
+        private void WriteContentDisposition(string fileInputID, RadUploadSelectedFile file)
         {
             // The opening quote is written here and the closing quote below, so a StreamFileName
             // handler writes only the name itself.
-            this.Write("Content-Disposition: form-data; name=\"{0}\"; filename=\"", fileName);
+            this.Write("Content-Disposition: form-data; name=\"{0}\"; filename=\"", fileInputID);
             FileStartedEventArgs e = new FileStartedEventArgs(file, this.streamOut);
             this.OnStreamFileName(e);
             if (!e.IsProcessed)
