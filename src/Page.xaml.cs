@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Browser;
 using System.Windows.Controls;
-using Telerik.Web.UI.Upload.SilverlightHelper;
 
 namespace Telerik.Web.UI.Upload.SilverlightHelper
 {

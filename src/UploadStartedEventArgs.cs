@@ -1,7 +1,6 @@
  using System.Collections.Generic;
  using System.IO;
  using System.Windows.Browser;
- using System.Windows.Controls;
 
 namespace Telerik.Web.UI.Upload.SilverlightHelper
 {

@@ -148,7 +148,7 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
             {
                 // GetExtension returns the extension with its leading dot, such as ".gif", so
                 // these cases compare against text with the dot.
-                string ext = System.IO.Path.GetExtension(file.Name);
+                string ext = Path.GetExtension(file.Name);
                 switch (ext)
                 {
                     case ".gif":
@@ -206,7 +206,7 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
 
             // On a non-OK status the reply body is not read; FinalResponse holds the status text
             // plus a hint.
-            if (response.StatusCode != System.Net.HttpStatusCode.OK)
+            if (response.StatusCode != HttpStatusCode.OK)
             {
                 this.finalResponse = response.StatusDescription;
                 this.finalResponse +=
@@ -214,7 +214,6 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
             }
             else
             {
-                this.finalResponse = string.Empty;
                 using (StreamReader sr = new StreamReader(response.GetResponseStream()))
                 {
                     this.finalResponse = sr.ReadToEnd();
@@ -319,18 +318,18 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
 
         #region Content Type helper methods
 
-        private static bool IsContentImageGif(System.IO.FileInfo file)
+        private static bool IsContentImageGif(FileInfo file)
         {
-            int bytesRead = 0;
+            int bytesRead;
             byte[] someBytes = LoadSomeFileData(file, 512, out bytesRead);
 
             string signature = Encoding.ASCII.GetString(someBytes, 0, Math.Min(bytesRead, 6));
             return signature == "GIF87a" || signature == "GIF89a";
         }
 
-        private static bool IsContentImageJpg(System.IO.FileInfo file)
+        private static bool IsContentImageJpg(FileInfo file)
         {
-            int bytesRead = 0;
+            int bytesRead;
             byte[] someBytes = LoadSomeFileData(file, 512, out bytesRead);
 
             return bytesRead >= 3 && someBytes[0] == 0xFF && someBytes[1] == 0xD8 && someBytes[2] == 0xFF;
@@ -340,9 +339,9 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
         /// Text when at least one byte was read and none is a control byte other than tab, line
         /// feed, form feed and carriage return.
         /// </summary>
-        private static bool IsContentTextPlain(System.IO.FileInfo file)
+        private static bool IsContentTextPlain(FileInfo file)
         {
-            int bytesRead = 0;
+            int bytesRead;
             byte[] someBytes = LoadSomeFileData(file, 512, out bytesRead);
 
             for (int i = 0; i < bytesRead; i++)
@@ -361,7 +360,7 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
         /// Returns a buffer of toLoad bytes; only the first "loaded" bytes are file data, and
         /// loaded is 0 for an empty file.
         /// </summary>
-        private static byte[] LoadSomeFileData(System.IO.FileInfo file, int toLoad, out int loaded)
+        private static byte[] LoadSomeFileData(FileInfo file, int toLoad, out int loaded)
         {
             loaded = 0;
 
@@ -480,7 +479,7 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
                 byte[] buffer = new byte[4096];
                 streamFile = file.OpenRead();
                 int bytesRead;
-                while ((bytesRead = streamFile.Read(buffer, 0, 4096)) > 0)
+                while ((bytesRead = streamFile.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     this.streamOut.Write(buffer, 0, bytesRead);
                 }
