@@ -1,5 +1,5 @@
- using System.Collections.Generic;
- using System.Windows.Browser;
+using System.Collections.Generic;
+using System.Windows.Browser;
 
 namespace Telerik.Web.UI.Upload.SilverlightHelper
 {

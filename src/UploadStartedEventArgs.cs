@@ -1,6 +1,6 @@
- using System.Collections.Generic;
- using System.IO;
- using System.Windows.Browser;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Browser;
 
 namespace Telerik.Web.UI.Upload.SilverlightHelper
 {

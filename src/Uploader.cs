@@ -1,13 +1,13 @@
 using System;
 using System.IO;
 using System.Net;
- using System.Text;
+using System.Text;
 using System.Windows.Browser;
 using System.Windows.Controls;
 
 namespace Telerik.Web.UI.Upload.SilverlightHelper
 {
-	[ScriptableType]
+    [ScriptableType]
     public class Uploader
     {
         private string boundary = string.Empty;
@@ -592,5 +592,5 @@ namespace Telerik.Web.UI.Upload.SilverlightHelper
                 get { return this._uploader; }
             }
         }
-	}
+    }
 }
